@@ -62,11 +62,12 @@ namespace Mindscape.Elrolix.Agent.Cli
             var debug = cmd.Has("debug");
 
             var logger = new ConsoleLogger(debug);
+            Console.CancelKeyPress += (sender, e) => e.Cancel = ConsoleCtrlCheck(CtrlTypes.CTRL_C_EVENT);
 
             try
             {
                 // Init
-                var agentConfiguration = ConfigurationFactory.GetAgentConfiguration(ConfigurationManager.AppSettings, null);
+                var agentConfiguration = ConfigurationFactory.GetAgentConfiguration(ConfigurationManager.AppSettings, new Configuration());
                 var settingsFileStore = new SettingsFileStore(agentConfiguration.SettingsDirectoryPath);
                 var agentSettingsStore = new AgentSettingsStore(settingsFileStore, logger, false, "agent-configuration.json");
 

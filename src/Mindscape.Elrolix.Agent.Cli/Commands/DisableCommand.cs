@@ -20,7 +20,7 @@ namespace Mindscape.Elrolix.Agent.Cli.Commands
         private readonly string _processIdentifierInput;
 
         public DisableCommand(ServerConfigurator serverConfigurator, AgentSettingsStore agentSettingsStore, IOutputLogger logger, CommandLineParserBase cmd)
-        : base(serverConfigurator, logger, cmd["type"].Value, cmd.Has("norecycle"))
+        : base(serverConfigurator, logger, cmd[CommandName].Value, cmd.Has("norecycle"))
         {
             _serverConfigurator = serverConfigurator;
             _agentSettingsStore = agentSettingsStore;

@@ -27,7 +27,7 @@ namespace Mindscape.Elrolix.Agent.Cli.Commands
         public const string ProfilerDebugModeParameter = "debugmode";
         public const string ProfilerLowOverheadModeParameter = "lowoverheadmode";
 
-        public EnableCommand(ServerConfigurator serverConfigurator, AgentSettingsStore agentSettingsStore, AgentConnector agentConnector, IOutputLogger logger, CommandLineParserBase cmd) : base(serverConfigurator, logger, cmd["type"].Value, cmd.Has("norecycle"))
+        public EnableCommand(ServerConfigurator serverConfigurator, AgentSettingsStore agentSettingsStore, AgentConnector agentConnector, IOutputLogger logger, CommandLineParserBase cmd) : base(serverConfigurator, logger, cmd[CommandName].Value, cmd.Has("norecycle"))
         {
             _serverConfigurator = serverConfigurator;
             _agentSettingsStore = agentSettingsStore;

@@ -1,0 +1,8 @@
+namespace Mindscape.Elrolix.APM.Messages.Binary
+{
+    public enum ProcessType
+    {
+        IIS,
+        Service,
+    }
+}
