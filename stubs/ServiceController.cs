@@ -9,6 +9,7 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StartPending = 2,
         Running = 4,
     }
 
@@ -27,11 +28,9 @@ namespace System.ServiceProcess
 
         public void Stop() => Status = ServiceControllerStatus.Stopped;
 
-        public void Start() => Status = ServiceControllerStatus.Running;
+        public void Start() => Status = ServiceControllerStatus.StartPending;
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
-        {
-        }
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout) => Status = desiredStatus;
 
         public void Dispose()
         {

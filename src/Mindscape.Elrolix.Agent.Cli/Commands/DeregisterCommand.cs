@@ -56,7 +56,9 @@ namespace Mindscape.Elrolix.Agent.Cli.Commands
                     _logger.WriteLine("Successfully de-registered the Elrolix Agent.");
                     ExitCode = ExitCode.Success;
                     break;
-                case RegistrationStatus.NotAuthorized:
+                case RegistrationStatus.NameResolutionFailure:
+                case RegistrationStatus.ConnectFailure:
+                case RegistrationStatus.SendFailure:
                     _logger.WriteLine("There was an error connecting to Elrolix.");
                     _logger.WriteLine("Please check that the agent is able to contact " + registrationResult.ApiEndpoint + " or contact Elrolix support for additional help.");
                     ExitCode = ExitCode.APIOperationFailedDueToConnectionIssue;
@@ -66,9 +68,7 @@ namespace Mindscape.Elrolix.Agent.Cli.Commands
                     _logger.WriteLine("Please check that the agent is able to contact " + registrationResult.ApiEndpoint + " or contact Elrolix support for additional help.");
                     ExitCode = ExitCode.APIOperationFailedDueToConnectionIssue;
                     break;
-                case RegistrationStatus.NameResolutionFailure:
-                case RegistrationStatus.ConnectFailure:
-                case RegistrationStatus.SendFailure:
+                case RegistrationStatus.NotAuthorized:
                     _logger.WriteLine("There was a 'not authorized' error whilst connecting to Elrolix.");
                     _logger.WriteLine("Please check your that your API key is correct or contact Elrolix support for additional help.");
                     ExitCode = ExitCode.APIOperationFailedDueToAuthenticationError;

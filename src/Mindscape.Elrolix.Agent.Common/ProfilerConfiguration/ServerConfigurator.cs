@@ -54,6 +54,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 service.Start();
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 return service.Status == ServiceControllerStatus.Running;
             }
         }
