@@ -44,7 +44,7 @@ namespace Mindscape.Elrolix.Agent.Cli.Commands
             {
                 return new[]
                 {
-                    $"rgc.exe -profile \"C:\\Program Files\\dotnet\\dotnet.exe\" [-arguments MyNetCore2App.dll] [-coreclr] [-apikey <APP-API-KEY>] [-startup 60]",
+                    "rgc.exe -profile \"C:\\Program Files\\dotnet\\dotnet.exe\" [-arguments MyNetCore2App.dll] [-coreclr] [-apikey <APP-API-KEY>] [-startup 60]",
                 };
             }
         }

@@ -20,7 +20,7 @@ namespace Mindscape.Elrolix.Agent.Cli.Commands
             _agentSettingsStore = agentSettingsStore;
             _agentConnector = agentConnector;
             _logger = logger;
-            _apiKeyInput = (cmd[CommandName].Value ?? (cmd.Has("apikey") ? cmd["apikey"].Value : null));
+            _apiKeyInput = cmd[CommandName].Value ?? (cmd.Has("apikey") ? cmd["apikey"].Value : null);
         }
 
         public const string CommandName = "register";
